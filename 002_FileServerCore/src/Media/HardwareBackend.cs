@@ -1,0 +1,15 @@
+using FileServer.Core.Configuration;
+
+namespace FileServer.Core.Media;
+
+/// <summary>
+/// Encoder family; Software is the fallback when no hardware option is used.
+/// </summary>
+public enum HardwareBackend
+{
+    Software,
+    Nvenc,
+    QuickSync,
+    Amf,
+    Vaapi
+}

@@ -1,0 +1,16 @@
+using System.Net.NetworkInformation;
+using Mono.Nat;
+
+namespace FileServer.Core.Networking;
+
+/// <summary>
+/// Status of the router port mapping; NoRouterFound differs from Failed.
+/// </summary>
+public enum UpnpState
+{
+    Disabled,
+    Searching,
+    Mapped,
+    NoRouterFound,
+    Failed
+}
