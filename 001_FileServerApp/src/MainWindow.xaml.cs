@@ -331,11 +331,11 @@ public partial class MainWindow : Window
 
         // The prompt appears only when some enabled listener asks for UPnP forwarding. It defaults
         // to No, so dismissing it never exposes the server.
-        var exposedEndpoints = _host.Settings.EnabledEndpoints.Where(endpoint => endpoint.Settings.EnableUpnp).ToList();
+        var exposedEndpoints = _host.Settings.EnabledEndpoints.Where(endpoint => endpoint.Endpoint.EnableUpnp).ToList();
         if (exposedEndpoints.Count > 0)
         {
-            var scheme = string.Join(" and ", exposedEndpoints.Select(endpoint => $"{endpoint.Kind.ToUpperInvariant()} port {endpoint.Settings.Port}"));
-            var unencrypted = exposedEndpoints.Any(endpoint => endpoint.Kind == "http")
+            var scheme = string.Join(" and ", exposedEndpoints.Select(endpoint => $"{endpoint.Scheme.ToUpperInvariant()} port {endpoint.Endpoint.Port}"));
+            var unencrypted = exposedEndpoints.Any(endpoint => endpoint.Scheme == "http")
                 ? "\n\nWARNING: one of these is the unencrypted HTTP port. The shared password and every file transferred over it will be readable by anything on the network path.\n\n"
                 : "\n\nThe public mapping is HTTPS-only; verify the certificate fingerprint on every pinned client.\n\n";
             var consent = System.Windows.MessageBox.Show(
@@ -626,7 +626,7 @@ public partial class MainWindow : Window
         var consent = System.Windows.MessageBox.Show(
             this,
             $"Download a prebuilt ffmpeg for Windows?\n\n" +
-            $"Source: {FfmpegDownloader.SourceName}\n" +
+            $"Source: {FfmpegDownloader.SourceDescription}\n" +
             $"URL: {FfmpegDownloader.DownloadUrl}\n" +
             $"Size: {FfmpegDownloader.ApproximateSize}\n\n" +
             $"It will be installed to:\n{FfmpegLocator.ManagedDirectory}",
@@ -693,7 +693,7 @@ public partial class MainWindow : Window
                 _host.ApplySettings(_host.Settings);
             }
 
-            var report = await _host.InitialiseTranscoderAsync(forceProbe: true);
+            var report = await _host.InitialiseTranscoderAsync(forceReprobe: true);
             if (report is null)
             {
                 HardwareReport.Text = "ffmpeg is not available, so no encoders could be tested.";

@@ -43,6 +43,8 @@ public sealed class ServerHost : IAsyncDisposable
     {
         _store = store ?? new SettingsStore();
         _settings = _store.Load();
+        _shares.Replace(_settings.Shares, _settings.AllowWrite);
+        _auth.Configure(_settings);
         _library = new VideoLibrary(_shares);
         _httpUpnp.StatusChanged += status => OnUpnpStatusChanged("HTTP", status);
         _httpsUpnp.StatusChanged += status => OnUpnpStatusChanged("HTTPS", status);
@@ -128,8 +130,8 @@ public sealed class ServerHost : IAsyncDisposable
             // The public address is only fetched when the certificate is generated here (no
             // configured path), the server listens beyond loopback and HTTPS is actually served;
             // otherwise the lookup is skipped.
-            if (_settings.Tls.Enabled && _settings.Tls.Path == null && _settings.BindsAllAddresses &&
-                _settings.Protocol is not ServingProtocol.Http)
+            if (_settings.Https.Enabled && string.IsNullOrEmpty(_settings.Tls.CertificatePath) &&
+                _settings.BindsAllAddresses)
             {
                 externalCertificateAddress = await NetworkInfo.DetectExternalAddressAsync(
                     _settings.Upnp.ExternalAddressService, cancellationToken).ConfigureAwait(false);
@@ -160,7 +162,7 @@ public sealed class ServerHost : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            SetState(ServerState.Failed, ex.Message);
+            SetState(ServerState.Faulted, ex.Message);
             try
             {
                 await DisposeApplicationAsync().ConfigureAwait(false);

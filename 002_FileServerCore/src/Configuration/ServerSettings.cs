@@ -61,6 +61,15 @@ public sealed class ServerSettings
     }
 
     public string BindAddress { get; set; } = "0.0.0.0";
+
+    /// <summary>
+    /// True for the IPv4 or IPv6 any-address, and for an unparsable address, since the listener
+    /// then falls back to all interfaces.
+    /// </summary>
+    [JsonIgnore]
+    public bool BindsAllAddresses => !System.Net.IPAddress.TryParse(BindAddress, out var address)
+        || address.Equals(System.Net.IPAddress.Any) || address.Equals(System.Net.IPAddress.IPv6Any);
+
     public string ServerName { get; set; } = "Gloss Media Server";
 
     /// <summary>
@@ -193,6 +202,14 @@ public sealed class ServerSettings
     public TlsSettings Tls { get; set; } = new();
 
     public TranscodeSettings Transcode { get; set; } = new();
+
+    public UpnpSettings Upnp { get; set; } = new();
+}
+
+public sealed class UpnpSettings
+{
+    /// <summary>A plain-text "what is my address" service, asked for the public address.</summary>
+    public string ExternalAddressService { get; set; } = "https://api.ipify.org";
 }
 
 /// <summary>

@@ -219,11 +219,11 @@ public sealed class AudioModule : IRouteModule
     public IEnumerable<EndpointDoc> Describe()
     {
         yield return new EndpointDoc("GET", "/api/audio/formats",
-            "List the available audio output formats and what each is good for.", Auth: true,
-            Returns: """{"formats":[{"id":"pcm16k","name":"16 kHz mono WAV (PCM)",...}],"recommendedForSpeech":"pcm16k"}""");
+            "List the available audio output formats and what each is good for.", RequiresAuth: true,
+            ResponseExample: """{"formats":[{"id":"pcm16k","name":"16 kHz mono WAV (PCM)",...}],"recommendedForSpeech":"pcm16k"}""");
 
         yield return new EndpointDoc("GET", "/api/audio/info",
-            "Audio tracks in a video, with a per-format size estimate.", Auth: true,
+            "Audio tracks in a video, with a per-format size estimate.", RequiresAuth: true,
             Parameters: [
                 new ParamDoc("share", "query", "string", "Share id.", true),
                 new ParamDoc("path", "query", "string", "Path relative to the share root.", true),
@@ -231,7 +231,7 @@ public sealed class AudioModule : IRouteModule
             Notes: "Use the size estimate to decide whether to pull the whole track or a window of it.");
 
         yield return new EndpointDoc("GET", "/api/audio/stream",
-            "Stream or download one audio track on its own, with no video.", Auth: true,
+            "Stream or download one audio track on its own, with no video.", RequiresAuth: true,
             Parameters: [
                 new ParamDoc("share", "query", "string", "Share id.", true),
                 new ParamDoc("path", "query", "string", "Path relative to the share root.", true),

@@ -90,7 +90,7 @@ public sealed class AuthModule : IRouteModule
         yield return new EndpointDoc("POST", "/api/auth/login",
             "Exchange the shared password for a session token.",
             Parameters: [new ParamDoc("password", "body", "string", "The shared password.", true)],
-            Returns: """{"token":"...","tokenType":"Bearer","expiresInSeconds":86400}""",
+            ResponseExample: """{"token":"...","tokenType":"Bearer","expiresInSeconds":86400}""",
             Notes: "Also sets an HttpOnly session cookie. Returns 429 with Retry-After when rate limited.");
 
         yield return new EndpointDoc("POST", "/api/auth/logout", "Clear the session cookie.");

@@ -300,7 +300,7 @@ public sealed class BrowseModule : IRouteModule
     public IEnumerable<EndpointDoc> Describe()
     {
         yield return new EndpointDoc("GET", "/api/shares", "List the folders this server is sharing.", RequiresAuth: true,
-            Response: "{\"shares\":[{\"id\":\"a1b2c3\",\"name\":\"Movies\",\"writable\":false}]}");
+            ResponseExample: "{\"shares\":[{\"id\":\"a1b2c3\",\"name\":\"Movies\",\"writable\":false}]}");
 
         yield return new EndpointDoc("GET", "/api/browse", "List the contents of a folder inside a share.", RequiresAuth: true,
             Parameters:

@@ -67,7 +67,7 @@ public sealed class FileModule : IRouteModule
                 // sees the same slice that Results.File will send.
                 var direct_range = Diagnostics.StreamingMonitor.ParseRange(http.Request, direct.FileSizeBytes);
                 var handle = ctx.StreamingMonitor.BeginDirectRequest(
-                    http, share, path, physical, direct, direct_range.Start, direct_range.End);
+                    http, share, path, physical, direct, direct_range.Start, direct_range.Length);
                 // Complete is registered for both normal completion and abort. Completing the
                 // handle must therefore tolerate being called twice.
                 http.Response.OnCompleted(() => { handle.Complete(); return Task.CompletedTask; });

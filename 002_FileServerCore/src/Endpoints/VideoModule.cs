@@ -891,7 +891,7 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/video/library",
             "List every video file found across the shares.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("share", "query", "string", "Restrict to one share id.", Required: false),
@@ -905,7 +905,7 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/playback/url",
             "Mint a self-authenticating URL for one video, for a device that cannot log in.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("share", "query", "string", "Share id.", Required: true),
@@ -932,12 +932,12 @@ public sealed class VideoModule : IRouteModule
             "POST",
             "/api/video/rescan",
             "Drop the cached library so the next query re-walks the shares.",
-            Auth: true);
+            RequiresAuth: true);
         yield return new EndpointDoc(
             "GET",
             "/api/video/info",
             "Full media details, available qualities and the URLs to play it.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("share", "query", "string", "Share id.", Required: true),
@@ -954,7 +954,7 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/video/hls/master.m3u8",
             "Adaptive HLS playlist listing the quality rungs.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("share", "query", "string", "Share id.", Required: true),
@@ -967,7 +967,7 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/video/hls/index.m3u8",
             "HLS media playlist for a single quality.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("share", "query", "string", "Share id.", Required: true),
@@ -980,7 +980,7 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/video/hls/segment/{index}.ts",
             "One MPEG-TS segment, transcoded on demand.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("index", "path", "int", "Zero-based segment index.", Required: true),
@@ -991,7 +991,7 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/video/subtitle.vtt",
             "WebVTT text track for Chromecast or another external player.",
-            Auth: true,
+            RequiresAuth: true,
             Parameters: new[]
             {
                 new ParamDoc("share", "query", "string", "Share id.", Required: true),
@@ -1003,6 +1003,6 @@ public sealed class VideoModule : IRouteModule
             "GET",
             "/api/video/sessions",
             "List transcode sessions currently in flight.",
-            Auth: true);
+            RequiresAuth: true);
     }
 }

@@ -78,7 +78,7 @@ public sealed class VideoLibrary
     /// </summary>
     private IReadOnlyList<VideoEntry> GetAll()
     {
-        IReadOnlyList<ResolvedShare> shares = _shares.GetAll();
+        IReadOnlyList<ResolvedShare> shares = _shares.All;
         // Order-independent fingerprint of the share set, so adding, removing or re-rooting a
         // share misses the cache even within the lifetime. Example: shares b at /x and a at /y
         // give "a:/y|b:/x".
@@ -131,11 +131,10 @@ public sealed class VideoLibrary
 
                 results.Add(new VideoEntry(
                     share.Id,
-                    share.DisplayName,
-                    name,
+                    share.Name,
                     rel,
+                    name,
                     size,
-                    VideoMimeTypes.ForExtension(ext),
                     modified));
             }
         }
