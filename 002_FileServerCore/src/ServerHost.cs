@@ -91,14 +91,14 @@ public sealed class ServerHost : IAsyncDisposable
         try
         {
             // Starting, Stopping and Running all count as busy, so a second start never builds
-            // another host while one is live or still being torn down. A Failed or Stopped state
+            // another host while one is live or still being torn down. A Faulted or Stopped state
             // may start again.
             if (State is ServerState.Running or ServerState.Starting or ServerState.Stopping)
                 return CurrentStatus("Server is already running.");
 
             SetState(ServerState.Starting, "Starting...");
 
-            // Each check below throws, so the catch sets Failed and disposes any host before the
+            // Each check below throws, so the catch sets Faulted and disposes any host before the
             // exception reaches the caller.
             if (_shares.Enabled.Count == 0)
                 throw new InvalidOperationException(
@@ -184,7 +184,7 @@ public sealed class ServerHost : IAsyncDisposable
         await _lifecycleGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            // A Failed server is not Stopped, so stop still runs the full cleanup after a failed
+            // A Faulted server is not Stopped, so stop still runs the full cleanup after a failed
             // start.
             if (State == ServerState.Stopped)
                 return CurrentStatus("Already stopped.");
