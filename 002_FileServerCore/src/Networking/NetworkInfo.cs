@@ -39,7 +39,7 @@ public static class NetworkInfo
             return IPAddress.TryParse(answer.Trim(), out var address) ? address : null;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException
-                                       or UriFormatException)
+                                       or UriFormatException or NotSupportedException)
         {
             return null;
         }
