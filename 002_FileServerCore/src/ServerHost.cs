@@ -103,14 +103,8 @@ public sealed class ServerHost : IAsyncDisposable
             if (_shares.Enabled.Count == 0)
                 throw new InvalidOperationException(
                     "No enabled share was found. Add and enable at least one folder on the Folders tab.");
-            if (_shares.Enabled.Any(share => !Directory.Exists(share.Path)))
-            {
-                // The Any/First pair checks existence twice; a folder that disappears between the
-                // two calls makes First throw InvalidOperationException instead of naming the
-                // folder.
-                var missing = _shares.Enabled.First(share => !Directory.Exists(share.Path));
+            if (_shares.Enabled.FirstOrDefault(share => !Directory.Exists(share.Path)) is { } missing)
                 throw new DirectoryNotFoundException($"Shared folder no longer exists: {missing.Path}");
-            }
             // Binding to every interface with no password would expose every share to the whole
             // network, so start is refused rather than merely warned about.
             if (_settings.BindsAllAddresses && _auth.IsDisabled)

@@ -231,13 +231,12 @@ public sealed class FileModule : IRouteModule
         // --- delete ------------------------------------------------------
         routes.MapDelete("/api/file", (string share, string path, ServerContext ctx) =>
         {
-            // An empty path would resolve to the share root itself. The check runs before
-            // resolution so the root is never a delete target.
-            if (string.IsNullOrWhiteSpace(path))
-                return Forbidden("Refusing to delete a share root.");
-
             if (!ctx.Shares.TryResolve(share, path, out var resolved, out var physical))
                 return NotFound();
+            // Checked on the resolved path, so "", "." and "a/." alike never make the root a
+            // delete target.
+            if (ShareRegistry.ToRelative(resolved, physical).Length == 0)
+                return Forbidden("Refusing to delete a share root.");
             if (!resolved.AllowWrite)
                 return Forbidden("This share is read-only.");
 

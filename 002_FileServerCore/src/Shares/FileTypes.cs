@@ -40,6 +40,7 @@ public static class FileTypes
         provider.Mappings[".mts"] = "video/mp2t";
         provider.Mappings[".vtt"] = "text/vtt";
         provider.Mappings[".srt"] = "application/x-subrip";
+        provider.Mappings[".ogg"] = "audio/ogg";
         provider.Mappings[".opus"] = "audio/ogg";
         provider.Mappings[".flac"] = "audio/flac";
         provider.Mappings[".webp"] = "image/webp";
