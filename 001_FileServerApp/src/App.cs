@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Threading;
 using FileServer.Core;
 using FileServer.Core.Configuration;
+using FileServer.Core.Media;
 
 namespace FileServer.App;
 
@@ -76,6 +77,11 @@ public partial class App : System.Windows.Application
             $"Settings loaded. port={_host.Settings.PrimaryPort} " +
             $"shares={_host.Settings.Shares.Count} " +
             $"minimised={_host.Settings.StartMinimisedToTray}");
+
+        // Scratch left by an unclean shutdown goes first; the initialisation then reuses the stored
+        // encoder selection when it still fits, so only a changed machine pays for the probe.
+        TranscodeManager.CleanOrphanedScratch();
+        _ = InitialiseTranscoderAsync();
 
         StartupLog.Write("Creating main window...");
         _window = new MainWindow(_host);
@@ -190,6 +196,17 @@ public partial class App : System.Windows.Application
             Dispatcher.Invoke(() => System.Windows.MessageBox.Show(_window,
                 "The server could not be started.\n\n" + ex.Message,
                 "Server error", MessageBoxButton.OK, MessageBoxImage.Error));
+        }
+    }
+
+    /// <summary>Runs in the background; a failure is logged and leaves transcoding unavailable.</summary>
+    private async Task InitialiseTranscoderAsync()
+    {
+        if (_host is null) return;
+        try { await _host.InitialiseTranscoderAsync(); }
+        catch (Exception ex)
+        {
+            StartupLog.WriteException("initialising the transcoder", ex);
         }
     }
 
