@@ -589,7 +589,8 @@ public partial class MainWindow : Window
 
     private async Task RefreshFfmpegStatusAsync()
     {
-        var tools = await new FfmpegLocator().LocateAsync(_host.Settings.Transcode);
+        // The box, not the saved settings, so a browsed or just-downloaded ffmpeg shows before Apply.
+        var tools = await new FfmpegLocator().LocateAsync(new TranscodeSettings { FfmpegPath = FfmpegBox.Text.Trim() });
         if (tools is null)
         {
             FfmpegStatus.Text = "ffmpeg was not found. Video transcoding is disabled until it is installed. Press Download to fetch a build automatically.";
