@@ -37,7 +37,7 @@ public sealed class FirewallManager
                 "protocol=TCP", $"localport={port}").ConfigureAwait(false);
             return added.Succeeded
                 ? FirewallResult.Ok($"Added the Windows Firewall rule \"{name}\" for inbound TCP {port}.")
-                : FirewallResult.Fail($"netsh could not add the rule \"{name}\" (run as administrator?): {Describe(added)}");
+                : FirewallResult.Fail($"netsh could not add the rule \"{name}\": {Describe(added)}");
         }
         catch (Exception ex) when (ex is Win32Exception or IOException)
         {
@@ -58,7 +58,7 @@ public sealed class FirewallManager
             var deleted = await NetshAsync(cancellationToken, "delete", "rule", $"name={name}").ConfigureAwait(false);
             return deleted.Succeeded
                 ? FirewallResult.Ok($"Removed the Windows Firewall rule \"{name}\".")
-                : FirewallResult.Fail($"netsh could not delete the rule \"{name}\" (run as administrator?): {Describe(deleted)}");
+                : FirewallResult.Fail($"netsh could not delete the rule \"{name}\": {Describe(deleted)}");
         }
         catch (Exception ex) when (ex is Win32Exception or IOException)
         {
