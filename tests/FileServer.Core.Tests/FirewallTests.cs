@@ -1,5 +1,4 @@
 using System.Net;
-using FileServer.Core.Networking;
 
 namespace FileServer.Core.Tests;
 
@@ -51,10 +50,8 @@ public sealed class FirewallTests : IDisposable
         await using var server = await TestServer.RunAsync(s =>
         {
             s.EnableFirewallRule = true;
-            s.Https.Port = TestServer.FreePort();
+            s.Https = new() { Enabled = true, Port = TestServer.FreePort() };
         });
-        // HTTPS is off here, so its rule is added as a start with HTTPS on would have left it.
-        await new FirewallManager().EnsureRuleAsync(server.Settings.Https.Port, CancellationToken.None);
         Assert.Equal(2, Rules.Length);
 
         var result = await server.Host.RemoveFirewallRuleAsync();
