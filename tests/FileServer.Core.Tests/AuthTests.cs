@@ -122,14 +122,18 @@ public class AuthTests
     public async Task PlaybackTokenOpensOnlyItsFileUntilPasswordChanges()
     {
         await using var server = await RunWithPasswordAsync();
-        server.WriteFile("Films/movie.mp4", "movie");
+        string movie = server.MakeMedia("Films/movie.mp4", "-f", "lavfi", "-i", "testsrc=d=1:size=160x120");
         server.WriteFile("Films/other.mp4", "other");
         string session = await SessionAsync(server);
-        string pt = MintPlaybackToken(server, AuthService.FileResource("media", "Films/movie.mp4"));
-        string directPlayUrl = $"/api/file?share=media&path=Films%2Fmovie.mp4&pt={pt}";
+        server.Settings.Transcode.CachedEncoder = "libx264";
+        await server.Host.InitialiseTranscoderAsync();
+        using var minted = await SendAsync(server, "/api/playback/url?share=media&path=Films%2Fmovie.mp4", bearer: session);
+        using var playback = JsonDocument.Parse(await minted.Content.ReadAsStringAsync());
+        string pt = Uri.EscapeDataString(playback.RootElement.GetProperty("token").GetString()!);
+        string directPlayUrl = playback.RootElement.GetProperty("directPlayUrl").GetString()!;
 
         using var direct = await SendAsync(server, directPlayUrl);
-        Assert.Equal("movie", await direct.Content.ReadAsStringAsync());
+        Assert.Equal(await File.ReadAllBytesAsync(movie), await direct.Content.ReadAsByteArrayAsync());
         Assert.Equal("*", direct.Headers.GetValues("Access-Control-Allow-Origin").Single());
         using var preflight = new HttpRequestMessage(HttpMethod.Options, directPlayUrl);
         preflight.Headers.Add("Origin", "https://receiver.example");

@@ -66,6 +66,9 @@ public class TranscoderTests
         using var hardware = JsonDocument.Parse(await server.Client.GetStringAsync("/api/system/hardware"));
         Assert.False(hardware.RootElement.GetProperty("probed").GetBoolean());
         Assert.Equal("libx264", hardware.RootElement.GetProperty("selected").GetString());
+        server.MakeMedia("clip.mp4", "-f", "lavfi", "-i", "testsrc=d=2:size=320x240");
+        string master = await server.Client.GetStringAsync("/api/video/hls/master.m3u8?share=media&path=clip.mp4");
+        Assert.StartsWith("#EXTM3U", master);
     }
 
     [Fact]
