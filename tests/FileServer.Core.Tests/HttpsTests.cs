@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -120,8 +119,7 @@ public class HttpsTests
     [Fact]
     public async Task BindingAllInterfacesPutsTheDetectedPublicAddressIntoTheCertificate()
     {
-        Assert.True(NetworkInterface.GetAllNetworkInterfaces().All(nic => nic.NetworkInterfaceType == NetworkInterfaceType.Loopback),
-            "This test binds every interface: run it inside unshare -n.");
+        TestServer.RequireNetworkNamespace();
         int servicePort = TestServer.FreePort();
         using var service = new HttpListener();
         service.Prefixes.Add($"http://127.0.0.1:{servicePort}/");

@@ -16,6 +16,7 @@ public class MdnsTests
     [Fact]
     public async Task StartAnnouncesInstanceAndHostName()
     {
+        TestServer.RequireNetworkNamespace();
         await using var server = await TestServer.RunAsync(s => s.EnableMdns = true);
         var settings = server.Settings;
         string hostName = MdnsAdvertiser.GetStableHostName(settings.InstallationId);
@@ -61,6 +62,7 @@ public class MdnsTests
     [Fact]
     public async Task StopWithdrawsInstance()
     {
+        TestServer.RequireNetworkNamespace();
         await using var server = await TestServer.RunAsync(s => s.EnableMdns = true);
         using var browser = new MulticastService();
         using var discovery = new ServiceDiscovery(browser);

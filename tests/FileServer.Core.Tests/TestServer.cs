@@ -82,6 +82,12 @@ internal sealed class TestServer : IAsyncDisposable
         return path;
     }
 
+    /// <summary>Fails unless the test runs in a namespace with loopback only, so nothing reaches a real network.</summary>
+    public static void RequireNetworkNamespace() =>
+        Assert.True(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .All(nic => nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback),
+            "This test multicasts or binds every interface: run it inside unshare -n as .ci/run does.");
+
     public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);

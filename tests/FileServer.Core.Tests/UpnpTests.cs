@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -60,7 +59,7 @@ public sealed class UpnpTests
     [Fact]
     public async Task WithoutARouterReportsNoRouterFoundAndKeepsServing()
     {
-        Gateway.RequireNamespace();
+        TestServer.RequireNetworkNamespace();
         var clock = Stopwatch.StartNew();
         await using var server = await TestServer.RunAsync(settings => settings.Http.EnableUpnp = true);
 
@@ -80,14 +79,9 @@ public sealed class UpnpTests
 
         private Gateway(Process process, Uri control) => (_process, _control) = (process, control);
 
-        /// <summary>Fails unless the test runs in a namespace with loopback only, so nothing reaches a real network.</summary>
-        public static void RequireNamespace() =>
-            Assert.True(NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback),
-                "UPnP tests multicast: run them inside unshare -n as .ci/run does.");
-
         public static Gateway Start(string externalAddress)
         {
-            RequireNamespace();
+            TestServer.RequireNetworkNamespace();
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "FileServer.sln"))) root = Path.GetDirectoryName(root)!;
             var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
