@@ -32,7 +32,13 @@ Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
 using var termination = System.Runtime.InteropServices.PosixSignalRegistration.Create(
     System.Runtime.InteropServices.PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Cancel(); });
 
-await host.StartAsync();
+// The host has already logged the reason; as App.StartServerAsync does, it is reported and the run ends.
+try { await host.StartAsync(); }
+catch (Exception ex)
+{
+    Console.Error.WriteLine($"The server could not be started: {ex.Message}");
+    return 1;
+}
 foreach (string url in host.Urls()) Console.WriteLine(url);
 try { await Task.Delay(Timeout.Infinite, stop.Token); }
 catch (OperationCanceledException) { }
