@@ -148,11 +148,10 @@ public sealed class ServerHost : IAsyncDisposable
             // Firewall, mDNS and port mapping run only after Kestrel has bound its ports, so a
             // bind failure never leaves router mappings behind.
             await ApplyNetworkExposureAsync(cancellationToken).ConfigureAwait(false);
-            // The status is captured before SetState so the returned message matches the one
-            // raised to listeners.
-            var status = CurrentStatus("Running.");
+            // The status is taken after SetState so the caller sees the Running state with the
+            // message raised to listeners.
             SetState(ServerState.Running, "Running.");
-            return status;
+            return CurrentStatus("Running.");
         }
         catch (Exception ex)
         {

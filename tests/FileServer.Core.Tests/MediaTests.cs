@@ -65,6 +65,7 @@ public sealed class MediaTests(MediaTests.Server fixture) : IClassFixture<MediaT
         foreach (string name in new[] { "directPlayUrl", "hlsUrl", "masterUrl", "audioUrl", "thumbnailUrl" })
             Assert.Contains("&pt=", playback.GetProperty(name).GetString());
         Assert.False(playback.GetProperty("directPlayable").GetBoolean());
+        Assert.False(playback.GetProperty("browserDirectPlayable").GetBoolean());
         var tracks = playback.GetProperty("subtitleTracks").EnumerateArray().ToList();
         Assert.Equal(["embedded", "sidecar"], tracks.Select(t => t.GetProperty("source").GetString()));
         Assert.Contains("stream=2", tracks[0].GetProperty("url").GetString());
@@ -160,6 +161,25 @@ public sealed class MediaTests(MediaTests.Server fixture) : IClassFixture<MediaT
             .Single(s => s.GetProperty("file").GetString() == "clip.mp4");
         Assert.Equal("hls", row.GetProperty("delivery").GetString());
         Assert.Equal(session.GetProperty("id").GetString(), row.GetProperty("hlsSessionId").GetString());
+    }
+
+    [Fact]
+    public async Task HlsEncodeRunsOnWhileThePlayerFollowsIt()
+    {
+        fixture.Test.MakeMedia("long.mp4", "-f", "lavfi", "-i", "testsrc=d=160:s=640x360:r=25", "-c:v", "libx264", "-preset", "ultrafast");
+        string[] segments = (await Client.GetStringAsync("/api/video/hls/index.m3u8?share=media&path=long.mp4"))
+            .Split('\n').Where(line => line.StartsWith("segment/")).ToArray();
+        var session = fixture.Test.Host.Transcoder.ActiveSessions.Single(s => s.SourcePath.EndsWith("long.mp4"));
+
+        // The player keeps three segments of buffer, so after the first it asks for segments already
+        // written; the encode is stopped only once it runs ten past the newest request.
+        for (int i = 0; i + 3 < segments.Length; i++)
+        {
+            using var response = await Client.GetAsync("/api/video/hls/" + segments[i].Trim());
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            for (int wait = 0; wait < 60 && !File.Exists(session.SegmentPath(i + 3)); wait++) await Task.Delay(50);
+            Assert.True(File.Exists(session.SegmentPath(i + 3)), $"the encode stopped before segment {i + 3}");
+        }
     }
 
     [Fact]

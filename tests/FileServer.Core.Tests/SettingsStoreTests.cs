@@ -27,6 +27,14 @@ public class SettingsStoreTests : IDisposable
         Assert.False(rewritten.RootElement.TryGetProperty("port", out _));
         Assert.False(rewritten.RootElement.GetProperty("tls").TryGetProperty("enabled", out _));
         Assert.Equal(9000, rewritten.RootElement.GetProperty("https").GetProperty("port").GetInt32());
+
+        // A rewrite that fails keeps the valid file and its settings, unmigrated for the next load.
+        string version1 = """{"port":9000,"tls":{"enabled":true}}""";
+        File.WriteAllText(FilePath, version1);
+        Directory.CreateDirectory(FilePath + ".tmp");
+        Assert.Equal(9000, new SettingsStore(FilePath).Load().Https.Port);
+        Assert.Equal(version1, File.ReadAllText(FilePath));
+        Assert.False(File.Exists(FilePath + ".corrupt"));
     }
 
     [Fact]

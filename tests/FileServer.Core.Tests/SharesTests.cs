@@ -195,7 +195,7 @@ public class SharesTests
         }
         // A host built on a settings file with shares, as auto-start builds it, starts without ApplySettings.
         await using var server = new TestServer();
-        await server.StartAsync();
+        Assert.Equal(ServerState.Running, (await server.Create().StartAsync()).State);
         Assert.Equal(ServerState.Running, server.Host.State);
         Assert.Equal("media", Names((await Json(server, "/api/shares")).GetProperty("shares"), "id").Single());
     }

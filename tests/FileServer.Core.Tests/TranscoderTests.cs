@@ -21,6 +21,7 @@ public class TranscoderTests
         Assert.Equal(EncoderCatalog.All.Count, report.Encoders.Count);
         Assert.All(report.Encoders.Where(e => e.Encoder.IsHardware), e =>
             Assert.True(!e.Working && !string.IsNullOrEmpty(e.FailureReason), e.Encoder.FfmpegName));
+        Assert.All(report.Encoders.Where(e => !e.Encoder.IsHardware), e => Assert.True(e.Working, e.FailureReason));
         Assert.Contains("selected Software x264", report.Summary);
         Assert.Equal("libx264", server.Settings.Transcode.CachedEncoder);
 

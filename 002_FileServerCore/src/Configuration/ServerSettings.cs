@@ -106,7 +106,7 @@ public sealed class ServerSettings
             Http = new EndpointSettings
             {
                 Enabled = Tls.LegacyAlsoServeHttp == true,
-                Port = Tls.LegacyHttpPort ?? 8421,
+                Port = Tls.LegacyHttpPort ?? legacyPort + 1,
                 EnableUpnp = false
             };
         }

@@ -78,7 +78,10 @@ public sealed class SettingsStore
                         if (!hasInstallationId || generatedInstallationId || generatedTokenKey || hadLegacyDirectPlay
                             || migratedServerName || migratedEndpoints)
                         {
-                            SaveInternal(loaded);
+                            // The settings themselves loaded; a rewrite that fails (a locked file)
+                            // leaves the file as it was, to be migrated again on the next load.
+                            try { SaveInternal(loaded); }
+                            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                         }
                         return loaded;
                     }
@@ -166,7 +169,7 @@ public sealed class SettingsStore
                 File.Move(FilePath, FilePath + ".corrupt", overwrite: true);
             }
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
         }
     }

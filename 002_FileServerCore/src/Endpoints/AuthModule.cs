@@ -24,7 +24,8 @@ public sealed class AuthModule : IRouteModule
         {
             LoginRequest? request;
             try { request = await http.Request.ReadFromJsonAsync<LoginRequest>(); }
-            catch (Exception ex) when (ex is System.Text.Json.JsonException or BadHttpRequestException)
+            // InvalidOperationException: the body is not sent as JSON.
+            catch (Exception ex) when (ex is System.Text.Json.JsonException or BadHttpRequestException or InvalidOperationException)
             {
                 return Results.BadRequest(new { error = "invalid_body", message = "Expected {\"password\":\"...\"}." });
             }

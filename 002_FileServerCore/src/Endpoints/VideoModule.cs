@@ -125,7 +125,7 @@ public sealed class VideoModule : IRouteModule
                     baseUrl = scheme,
 
                     // A token-mode player needs exactly one of these.
-                    browserDirectPlayable = true,
+                    browserDirectPlayable = info.AssessBrowserDirectPlay().Safe,
                     directPlayable,
                     directPlayUrl = $"{scheme}/api/file?{query}",
                     // Never hard-code video/mp4 for a direct-play response. Chromecast

@@ -223,10 +223,14 @@ public static class EncoderCatalog
                 yield return "-rc"; yield return "vbr_peak";
                 break;
             case HardwareBackend.Vaapi:
+                // VAAPI encoders take only hardware surfaces; the scale filter uploads the frames
+                // to this device (a global option, so its place after the input does not matter).
+                yield return "-init_hw_device"; yield return "vaapi";
                 yield return "-rc_mode"; yield return "VBR";
                 break;
             case HardwareBackend.Software:
-                yield return "-preset"; yield return "veryfast";
+                // SVT-AV1 takes its preset as a number (0 slowest to 13 fastest), not a name.
+                yield return "-preset"; yield return encoder.FfmpegName == "libsvtav1" ? "10" : "veryfast";
                 // libsvtav1 gets only the preset here and relies on the shared bitrate and GOP
                 // flags below.
                 if (encoder.FfmpegName == "libx264")
@@ -271,9 +275,10 @@ public static class EncoderCatalog
             yield return "-tag:v"; yield return "hvc1";
         }
 
-        // GPU-resident frames are already in an encoder-native surface format;
-        // anything not hardware-decoded still needs the explicit pixel format.
-        if (!framesOnGpu)
+        // GPU-resident frames are already in an encoder-native surface format, and so are the
+        // frames the scale filter uploads for VAAPI; anything else still needs the explicit
+        // pixel format.
+        if (!framesOnGpu && encoder.Backend != HardwareBackend.Vaapi)
         {
             yield return "-pix_fmt"; yield return "yuv420p";
         }
@@ -299,7 +304,7 @@ public static class EncoderCatalog
     /// When <paramref name="keepFramesOnGpu"/> is true, decoded frames stay in
     /// GPU memory (<c>-hwaccel_output_format</c>) so the encoder and the
     /// scaler consume them without a round trip. AMF and VAAPI always decode
-    /// to CPU memory.
+    /// to CPU memory; for VAAPI the scale filter uploads them again.
     /// </para>
     /// </summary>
     public static IEnumerable<string> BuildDecodeArgs(HardwareBackend backend, bool keepFramesOnGpu)
@@ -347,6 +352,8 @@ public static class EncoderCatalog
         // GPU scaling is used only when frames are already on the GPU and the vendor has a scaler;
         // otherwise the software path applies.
         bool gpu = framesOnGpu && SupportsGpuScaling(backend);
+        // VAAPI frames are scaled in CPU memory, then uploaded as the surfaces its encoders take.
+        string upload = backend == HardwareBackend.Vaapi ? ",format=nv12,hwupload" : "";
 
         // Without a probed size, fall back to a safe even height.
         if (source is null || source.Width <= 0 || source.Height <= 0)
@@ -356,7 +363,7 @@ public static class EncoderCatalog
             string gpuScaler = backend == HardwareBackend.QuickSync ? "scale_qsv" : "scale_cuda";
             return gpu
                 ? $"{gpuScaler}={preset.Height * 16 / 9 / 2 * 2}:{preset.Height}"
-                : $"scale=-2:'min({preset.Height},ih)':flags=bicubic";
+                : $"scale=-2:'min({preset.Height},ih)':flags=bicubic{upload}";
         }
 
         int h = Math.Min(preset.Height, source.Height);
@@ -380,7 +387,7 @@ public static class EncoderCatalog
                 break;
             default:
                 // Frames in CPU memory: plain software scale.
-                filter = $"scale={w}:{h}:flags=bicubic";
+                filter = $"scale={w}:{h}:flags=bicubic{upload}";
                 break;
         }
         return filter;

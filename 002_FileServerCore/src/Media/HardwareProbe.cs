@@ -102,6 +102,7 @@ public sealed class HardwareProbe
         [
             "-hide_banner", "-loglevel", "error", "-nostdin",
             "-f", "lavfi", "-i", $"testsrc2=size={width}x{height}:rate=30:duration=1",
+            "-vf", EncoderCatalog.BuildScaleFilter(preset, null, encoder.Backend, false),
             .. EncoderCatalog.BuildVideoArgs(encoder, preset, TestSegmentSeconds),
             "-f", "null", "-",
         ];

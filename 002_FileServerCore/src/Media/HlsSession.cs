@@ -270,8 +270,14 @@ namespace FileServer.Core.Media
             Touch();
 
             var path = SegmentPath(index);
-            // A finished segment from any run is served from disk without touching the encode.
-            if (File.Exists(path)) return path;
+            // A finished segment from any run is served from disk without touching the encode; one
+            // inside the running encode's window still counts as requested, so the read-ahead
+            // throttle follows a player that keeps up with the encode.
+            if (File.Exists(path))
+            {
+                if (_windowStart >= 0 && index >= _windowStart) UpdateRunHighestRequested(index);
+                return path;
+            }
 
             await EnsureProcessCoversAsync(index, cancellationToken).ConfigureAwait(false);
             var (segment, outcome) = await WaitForSegmentAsync(index, cancellationToken).ConfigureAwait(false);
@@ -314,6 +320,9 @@ namespace FileServer.Core.Media
             try
             {
                 if (!_hardwareDecode) return false;
+                // A run that is live, or none at all, means another request has already stepped
+                // down after the same failure: the caller retries on that pipeline instead.
+                if (_process is not { HasExited: true }) return true;
 
                 var reason = LastEncoderError ?? "the hardware pipeline rejected this source";
                 if (_framesOnGpu)

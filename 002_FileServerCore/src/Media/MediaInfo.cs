@@ -89,14 +89,14 @@ public sealed record MediaInfo(
         var pixelFormat = Video.PixelFormat.ToLowerInvariant();
         if (pixelFormat is not ("yuv420p" or "yuvj420p"))
             return new DirectPlayAssessment(false, "browser_pixel_format_not_8bit_420", $"The built-in browser direct-play profile requires ordinary 8-bit 4:2:0; this file uses '{Video.PixelFormat}'.");
-        return AssessDefaultAudio(["aac", "mp3"], "browser MP4", "The original H.264 MP4 with compatible default audio is suitable for the built-in browser player.");
+        return AssessDefaultAudio(["aac", "mp3"], "browser MP4", "The original H.264 MP4 with compatible default audio is suitable for the built-in browser player.", "browser");
     }
 
     /// <summary>
-    /// The failure code always reads "chromecast_..." even when called for the browser player. The
+    /// The failure code starts with the player the verdict is for, "chromecast" unless named. The
     /// containerName parameter only changes the message text.
     /// </summary>
-    private DirectPlayAssessment AssessDefaultAudio(IReadOnlyCollection<string> allowedCodecs, string containerName, string compatibleMessage)
+    private DirectPlayAssessment AssessDefaultAudio(IReadOnlyCollection<string> allowedCodecs, string containerName, string compatibleMessage, string player = "chromecast")
     {
         // A file with video and no audio counts as compatible, since there is no audio to reject.
         if (AudioStreams.Count == 0) return new DirectPlayAssessment(true, "compatible", compatibleMessage);
@@ -104,7 +104,7 @@ public sealed record MediaInfo(
         // what the receiver would play. Other audio tracks are never checked.
         var audio = AudioStreams.FirstOrDefault(a => a.IsDefault) ?? AudioStreams[0];
         if (!allowedCodecs.Contains(audio.Codec, StringComparer.OrdinalIgnoreCase))
-            return new DirectPlayAssessment(false, "chromecast_default_audio_unsupported", $"The default {containerName} audio codec '{audio.Codec}' is outside the conservative direct-play profile.");
+            return new DirectPlayAssessment(false, $"{player}_default_audio_unsupported", $"The default {containerName} audio codec '{audio.Codec}' is outside the conservative direct-play profile.");
         return new DirectPlayAssessment(true, "compatible", compatibleMessage);
     }
 

@@ -88,10 +88,11 @@ internal sealed class ThumbnailCache
 
             // Ten per cent of the film, not a fixed three seconds: a double feature or a four-hour
             // talk isn't represented by its first scene. Capped at five minutes so a very long source is
-            // still a cheap seek rather than a full-length decode.
+            // still a cheap seek rather than a full-length decode. The one-second floor shrinks to half
+            // of a clip shorter than two seconds, so the seek stays inside it.
             double seekSeconds = mediaInfo.Duration > TimeSpan.FromSeconds(30)
                 ? Math.Min(mediaInfo.Duration.TotalSeconds * 0.1, 300)
-                : Math.Min(Math.Max(mediaInfo.Duration.TotalSeconds * 0.1, 1), 5);
+                : Math.Min(Math.Max(mediaInfo.Duration.TotalSeconds * 0.1, Math.Min(1, mediaInfo.Duration.TotalSeconds / 2)), 5);
 
             // The encoder writes to a uniquely named temporary file that is then moved into place,
             // so readers never see a partly written JPEG.

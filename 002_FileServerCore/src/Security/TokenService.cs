@@ -92,7 +92,9 @@ public sealed class TokenService
         lock (_gate)
         {
             EnsureConfigured();
-            return HMACSHA256.HashData(_key, message);
+            // Signed under a key derived for resources alone, so no resource signature ever
+            // verifies as a session signature, whatever the length of the path.
+            return HMACSHA256.HashData(HMACSHA256.HashData(_key, "resource"u8), message);
         }
     }
 
