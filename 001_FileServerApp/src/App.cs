@@ -159,8 +159,7 @@ public partial class App : System.Windows.Application
             _tray.ShowRequested += ShowWindow;
             _tray.ExitRequested += () => _ = ExitApplicationAsync();
             _tray.StartRequested += () => _ = StartServerAsync();
-            // Discarded task: a failed stop is not caught here and is never reported.
-            _tray.StopRequested += () => _ = _host.StopAsync();
+            _tray.StopRequested += () => _ = StopServerAsync();
             _tray.OpenRequested += () => TrayManager.OpenUrl(_host.PrimaryUrl());
 
             // The host raises this from server threads; marshal to the UI.
@@ -195,6 +194,19 @@ public partial class App : System.Windows.Application
             // dispatcher.
             Dispatcher.Invoke(() => System.Windows.MessageBox.Show(_window,
                 "The server could not be started.\n\n" + ex.Message,
+                "Server error", MessageBoxButton.OK, MessageBoxImage.Error));
+        }
+    }
+
+    private async Task StopServerAsync()
+    {
+        if (_host is null) return;
+        try { await _host.StopAsync(); }
+        catch (Exception ex)
+        {
+            StartupLog.WriteException("stopping the server", ex);
+            Dispatcher.Invoke(() => System.Windows.MessageBox.Show(_window,
+                "The server could not be stopped.\n\n" + ex.Message,
                 "Server error", MessageBoxButton.OK, MessageBoxImage.Error));
         }
     }

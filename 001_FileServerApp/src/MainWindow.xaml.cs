@@ -670,6 +670,8 @@ public partial class MainWindow : Window
         catch (Exception exception)
         {
             Append($"ffmpeg download failed: {exception.Message}");
+            // Sets the probe button from the ffmpeg already there; the failure is shown over it.
+            await RefreshFfmpegStatusAsync();
             FfmpegStatus.Text = $"Download failed: {exception.Message}";
             System.Windows.MessageBox.Show(this, exception.Message, "Download failed", MessageBoxButton.OK, MessageBoxImage.Error);
         }
