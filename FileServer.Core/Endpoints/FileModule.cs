@@ -58,16 +58,16 @@ public sealed class FileModule : IRouteModule
                 {
                     // Fallback metadata keeps only the file size, timestamp and extension, with
                     // zero duration. That is enough for the monitor to report byte ranges.
-                    var direct_fi = new FileInfo(physical);
-                    direct = new MediaInfo(physical, direct_fi.Length, direct_fi.LastWriteTimeUtc.Ticks,
+                    var file = new FileInfo(physical);
+                    direct = new MediaInfo(physical, file.Length, file.LastWriteTimeUtc.Ticks,
                         TimeSpan.Zero, Path.GetExtension(physical).TrimStart('.'), 0,
                         null, Array.Empty<AudioStreamInfo>(), Array.Empty<SubtitleStreamInfo>());
                 }
                 // The range is parsed against the probed or fallback size. That way the monitor
                 // sees the same slice that Results.File will send.
-                var direct_range = Diagnostics.StreamingMonitor.ParseRange(http.Request, direct.FileSizeBytes);
+                var range = Diagnostics.StreamingMonitor.ParseRange(http.Request, direct.FileSizeBytes);
                 var handle = ctx.StreamingMonitor.BeginDirectRequest(
-                    http, share, path, physical, direct, direct_range.Start, direct_range.Length);
+                    http, share, path, physical, direct, range.Start, range.Length);
                 // Complete is registered for both normal completion and abort. Completing the
                 // handle must therefore tolerate being called twice.
                 http.Response.OnCompleted(() => { handle.Complete(); return Task.CompletedTask; });
