@@ -77,7 +77,7 @@ namespace FileServer.Core.Media
             Preset = preset;
             Encoder = encoder;
             // Segment length is kept between 2 and 10 seconds.
-            SegmentSeconds = Math.Clamp(segmentSeconds, 2, ReadAheadSegments);
+            SegmentSeconds = Math.Clamp(segmentSeconds, 2, 10);
             _ffmpegPath = ffmpegPath;
             _audioStreamIndex = audioStreamIndex;
             _constantFrameRate = constantFrameRate;
