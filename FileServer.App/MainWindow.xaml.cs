@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         // These defaults apply only when nothing is selected.
         settings.Transcode.PreferredHardware = SelectedValue(HardwareCombo) ?? "auto";
         settings.Transcode.PreferredCodec = SelectedValue(CodecCombo) ?? "h264";
-        settings.Transcode.DefaultQuality = SelectedValue(QualityCombo) ?? "720p-3000";
+        settings.Transcode.DefaultQuality = SelectedValue(QualityCombo) ?? QualityPresets.DefaultId;
 
         // A changed encoder preference invalidates the cached probe result.
         if (previousHardware != settings.Transcode.PreferredHardware

@@ -56,7 +56,7 @@ public sealed class TranscodeManager : IAsyncDisposable
     public int MaxConcurrent => Math.Clamp(_settings.MaxConcurrentTranscodes, 1, 16);
 
     public string DefaultQualityId => QualityPresets.Exists(_settings.DefaultQuality)
-        ? _settings.DefaultQuality : "720p-3000";
+        ? _settings.DefaultQuality : QualityPresets.DefaultId;
 
     public bool HardwareDecodeEnabled => SelectedEncoder?.IsHardware ?? false;
 
@@ -121,7 +121,7 @@ public sealed class TranscodeManager : IAsyncDisposable
                 {
                     _encoder = cachedEncoder;
                     _maxLadderHeight = cachedEncoder.IsHardware
-                        ? System.Math.Clamp(settings.CachedEncoderMaxHeight ?? 1080, 1080, 2160) : 1080;
+                        ? Math.Clamp(settings.CachedEncoderMaxHeight ?? 1080, 1080, 2160) : 1080;
                     progress?.Report($"Using cached encoder selection: {cachedEncoder.DisplayName} " +
                                      $"(tested ladder ceiling {_maxLadderHeight}p)");
                     // On the fast path no probe runs, so this returns the previous report, which
