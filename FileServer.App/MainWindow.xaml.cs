@@ -186,14 +186,14 @@ public partial class MainWindow : Window
             return "Thumbnail cache age must be between 1 and 3650 days.";
         }
 
-        var allowWriteAfterConfirmation = (httpsWanted && HttpsUpnpCheck.IsChecked == true)
+        var internetExposed = (httpsWanted && HttpsUpnpCheck.IsChecked == true)
             || (httpWanted && HttpUpnpCheck.IsChecked == true);
 
         // A new password: hash it, replace the key, and retire old tokens.
         var password = PasswordBox.Password;
         if (!string.IsNullOrEmpty(password))
         {
-            var problem = PasswordHasher.Validate(password, allowWriteAfterConfirmation);
+            var problem = PasswordHasher.Validate(password, internetExposed);
             if (problem is not null)
             {
                 return problem;
@@ -334,13 +334,13 @@ public partial class MainWindow : Window
         var exposedEndpoints = _host.Settings.EnabledEndpoints.Where(endpoint => endpoint.Endpoint.EnableUpnp).ToList();
         if (exposedEndpoints.Count > 0)
         {
-            var scheme = string.Join(" and ", exposedEndpoints.Select(endpoint => $"{endpoint.Scheme.ToUpperInvariant()} port {endpoint.Endpoint.Port}"));
+            var forwardedPorts = string.Join(" and ", exposedEndpoints.Select(endpoint => $"{endpoint.Scheme.ToUpperInvariant()} port {endpoint.Endpoint.Port}"));
             var unencrypted = exposedEndpoints.Any(endpoint => endpoint.Scheme == "http")
                 ? "\n\nWARNING: one of these is the unencrypted HTTP port. The shared password and every file transferred over it will be readable by anything on the network path.\n\n"
                 : "\n\nThe public mapping is HTTPS-only; verify the certificate fingerprint on every pinned client.\n\n";
             var consent = System.Windows.MessageBox.Show(
                 this,
-                $"This will ask your router to forward {scheme} to this machine, making the server reachable from the internet."
+                $"This will ask your router to forward {forwardedPorts} to this machine, making the server reachable from the internet."
                 + "\n\nAnyone who guesses the shared password will be able to read every shared folder, and internet clients can attempt to sign in."
                 + unencrypted
                 + "Continue?",
