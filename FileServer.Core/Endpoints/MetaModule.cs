@@ -96,8 +96,8 @@ public sealed class MetaModule : IRouteModule
                 chromecastOriginalFile = true,
                 transcoding = transcoder.IsReady,
                 adaptiveBitrate = true,
-                audioTracks = !(transcoder.Tools == null),
-                audioExtraction = !(transcoder.Tools == null),
+                audioTracks = transcoder.Tools is not null,
+                audioExtraction = transcoder.Tools is not null,
                 directStream = transcoder.IsReady,
                 hlsSegmentation = "HLS (RFC 8216)",
                 tls = context.Certificate != null,
@@ -108,7 +108,7 @@ public sealed class MetaModule : IRouteModule
 
             thumbnails = new
             {
-                supported = !(transcoder.Tools == null),
+                supported = transcoder.Tools is not null,
                 endpoint = "/api/thumbnail",
                 outputContentType = "image/jpeg",
                 defaultWidth = 320,

@@ -873,10 +873,7 @@ public sealed class VideoModule : IRouteModule
     }
 
     private static IResult PlaylistResult(string playlist)
-    {
-        var text = Results.Text(playlist, "application/vnd.apple.mpegurl", Encoding.UTF8);
-        return text;
-    }
+        => Results.Text(playlist, "application/vnd.apple.mpegurl", Encoding.UTF8);
 
     private static IResult NotFound()
         => Results.Json(new { error = "not_found", message = "No such share, path or video." }, statusCode: 404);

@@ -108,7 +108,7 @@ public static class EncoderCatalog
 
         // Example: 1920x1080 at 30 fps with audio gives "avc1.640028,mp4a.40.2", since 8160
         // macroblocks and 244800 per second land in level 4.0.
-        string video = codec.ToLowerInvariant() switch
+        return codec.ToLowerInvariant() switch
         {
             "hevc" => $"hvc1.1.6.L{HevcLevel(width, height, fps)}.90{audio}",
             // AV1: profile 0 (main), level index, 8-bit.
@@ -116,7 +116,6 @@ public static class EncoderCatalog
             // "H.264" and any unrecognized codec default to High profile H.264.
             _ => $"avc1.6400{H264Level(width, height, fps):X2}{audio}",
         };
-        return video;
     }
 
     /// <summary>

@@ -40,9 +40,9 @@ public sealed class FfmpegDownloader
         IProgress<DownloadProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        Directory.CreateDirectory(SettingsStoreToolsDirectory());
-        string zipPath = Path.Combine(SettingsStoreToolsDirectory(), "ffmpeg-download.zip");
-        string extractRoot = Path.Combine(SettingsStoreToolsDirectory(), "ffmpeg-extract");
+        Directory.CreateDirectory(SettingsStore.ToolsDirectory);
+        string zipPath = Path.Combine(SettingsStore.ToolsDirectory, "ffmpeg-download.zip");
+        string extractRoot = Path.Combine(SettingsStore.ToolsDirectory, "ffmpeg-extract");
 
         try
         {
@@ -205,8 +205,6 @@ public sealed class FfmpegDownloader
             return false;
         }
     }
-
-    private static string SettingsStoreToolsDirectory() => SettingsStore.ToolsDirectory;
 
     /// <summary>
     /// If several copies exist, this returns the first one in enumeration order.
