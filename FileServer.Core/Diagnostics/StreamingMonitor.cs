@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using FileServer.Core.Media;
+using FileServer.Core.Security;
 using Microsoft.AspNetCore.Http;
 
 namespace FileServer.Core.Diagnostics;
@@ -287,7 +288,7 @@ public sealed class StreamingMonitor
         // Truncated to bound memory per entry, since the header is stored and used in the identity
         // key.
         if (userAgent.Length > 512) userAgent = userAgent[..512];
-        var authentication = http.Items.ContainsKey("gfs.playbackToken") ? "playback-token" : "session";
+        var authentication = http.Items.ContainsKey(AuthenticationGate.PlaybackTokenItem) ? "playback-token" : "session";
         var type = ClassifyClient(userAgent);
         // Identity is address plus user agent, so two players behind one address stay separate
         // only if their user agents differ.

@@ -481,7 +481,7 @@ public sealed class VideoModule : IRouteModule
                     if (info.AudioStreams.Count > 0) builder.Append("&audio=").Append(audioOrdinal);
                     // The token set on the request is copied into each variant URL, so a device
                     // that opened the master with a token can also fetch the variant playlists.
-                    if (http.Items.TryGetValue("gfs.playbackToken", out var playbackValue) &&
+                    if (http.Items.TryGetValue(AuthenticationGate.PlaybackTokenItem, out var playbackValue) &&
                         playbackValue is string playbackToken)
                     {
                         builder.Append('&').Append("pt").Append('=')
@@ -515,7 +515,7 @@ public sealed class VideoModule : IRouteModule
                 var tokenSuffix = string.Empty;
                 // Only token requests get tokenised segment URLs; cookie-authenticated players
                 // keep plain URLs.
-                if (http.Items.ContainsKey("gfs.playbackToken"))
+                if (http.Items.ContainsKey(AuthenticationGate.PlaybackTokenItem))
                 {
                     // A fresh token is minted for this session id, because segment and init URLs
                     // carry only the session and never the file path.

@@ -9,7 +9,7 @@ namespace FileServer.Core.Security;
 public static class AuthenticationGate
 {
     /// <summary>Where the accepted playback token is left for VideoModule and StreamingMonitor.</summary>
-    private const string PlaybackTokenItem = "gfs.playbackToken";
+    internal const string PlaybackTokenItem = "gfs.playbackToken";
 
     /// <summary>Routes a client needs before it can log in, or to find out that it must.</summary>
     private static readonly string[] OpenRoutes =
