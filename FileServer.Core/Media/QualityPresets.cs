@@ -4,13 +4,13 @@ namespace FileServer.Core.Media;
 /// The output resolutions the transcode ladder understands, each with conservative CRF-free targets.
 ///
 /// These are deliberate, evenly-spaced targets rather than "whatever the client would like to see at". The
-/// reason is caching: a variant's segments are keyed by quality id in PathLayout, so if the player picks the
+/// reason is caching: a variant's segments are keyed by quality id in the session id, so if the player picks the
 /// ladder from its own viewport and measured throughput, two people two pixels apart in window size produce
 /// two different keys and nobody's cache is ever reusable. A fixed ladder of presets means the
 /// second viewer of a film reuses the first viewer's disk segments unconditionally.
 ///
-/// Ids are stable strings on purpose: they appear in URLs, in cached segment filenames and in the player's
-/// <see cref="MediaSession.QualityId"/>, so renaming one strands every cache built for it.
+/// Ids are stable strings on purpose: they appear in URLs, in the session ids that name cached segment folders
+/// and in <see cref="HlsSession.Preset"/>, so renaming one strands every cache built for it.
 /// </summary>
 public static class QualityPresets
 {

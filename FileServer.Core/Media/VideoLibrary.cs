@@ -4,7 +4,7 @@ namespace FileServer.Core.Media;
 
 /// <summary>
 /// Flat listing of video files across one or all shares, built by walking the shared roots directly
-/// rather than through the mDNS index. This allows more more liberal walk than we do with mDNS, without
+/// rather than through the mDNS index. This allows a more liberal walk than we do with mDNS, without
 /// the overhead and delay of that broadcasted protocol.
 /// </summary>
 public sealed class VideoLibrary

@@ -1,6 +1,6 @@
 namespace FileServer.Core.Security;
 
-/// <summary>How an attempt at <c>POST /api/login</c> ended.</summary>
+/// <summary>How an attempt at <c>POST /api/auth/login</c> ended.</summary>
 public readonly record struct LoginResult(LoginOutcome Outcome, string? Token, TimeSpan Lifetime, TimeSpan RetryAfter)
 {
     /// <summary>

@@ -4,7 +4,7 @@ using System.Net;
 namespace FileServer.Core.Security;
 
 /// <summary>
-/// Slows repeated failures from one address, so Basic authentication can't be brute-forced
+/// Slows repeated failures from one address, so the shared password can't be brute-forced
 /// at line speed. Successes and the passage of time both relieve the penalty.
 /// </summary>
 public sealed class LoginThrottle
