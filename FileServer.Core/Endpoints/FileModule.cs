@@ -11,7 +11,7 @@ namespace FileServer.Core.Endpoints;
 /// <summary>
 /// Downloads, uploads, folders, deletion.
 ///
-/// Downloads go through <c>IResult.File</c> so RangeProcessor, ETag and Last-Modified
+/// Downloads go through <c>Results.File</c> so range processing, ETag and Last-Modified
 /// support come free. A linear download of an 8 GB file must only ever hold buffers
 /// proportional to the send window; do not read whole files into memory.
 /// </summary>
