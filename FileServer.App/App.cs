@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using FileServer.Core;
-using FileServer.Core.Configuration;
 using FileServer.Core.Media;
 
 namespace FileServer.App;

@@ -1,6 +1,4 @@
-using System.Text.Encodings.Web;
 using FileServer.Core.Endpoints;
-using FileServer.Core.Shares;
 using Microsoft.AspNetCore.Http;
 
 namespace FileServer.Core;

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 using FileServer.Core.Media;
-using FileServer.Core.Shares;
 using Microsoft.Net.Http.Headers;
 
 namespace FileServer.Core.Endpoints;

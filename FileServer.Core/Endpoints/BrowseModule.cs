@@ -1,7 +1,4 @@
-using System.Text.Json;
-using FileServer.Core.Endpoints;
 using FileServer.Core.Shares;
-using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Routing;
 
 namespace FileServer.Core.Endpoints;

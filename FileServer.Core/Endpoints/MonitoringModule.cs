@@ -1,4 +1,3 @@
-using FileServer.Core.Diagnostics;
 using Microsoft.AspNetCore.Http;
 
 namespace FileServer.Core.Endpoints;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using FileServer.Core;
 using FileServer.Core.Media;
 using FileServer.Core.Security;
 using FileServer.Core.Shares;

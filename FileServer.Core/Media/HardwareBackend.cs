@@ -1,5 +1,3 @@
-using FileServer.Core.Configuration;
-
 namespace FileServer.Core.Media;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using Mono.Nat;
-
 namespace FileServer.Core.Networking;
 
 /// <summary>
