@@ -302,14 +302,14 @@ public sealed class ServerHost : IAsyncDisposable
         {
             // 20 GiB plus 16 MiB: the extra 16 MiB leaves room for multipart headers and
             // boundaries around a 20 GiB file, which the form limit below caps separately.
-            options.Limits.MaxRequestBodySize = 20L * 1024 * 1024 * 1024 + 16 * 1024 * 1024;
+            options.Limits.MaxRequestBodySize = FileModule.MaxUploadBytes + 16 * 1024 * 1024;
         });
 
         ConfigureListeners(builder, externalCertificateAddress);
         builder.Services.AddRouting();
         builder.Services.Configure<FormOptions>(options =>
         {
-            options.MultipartBodyLengthLimit = 20L * 1024 * 1024 * 1024;
+            options.MultipartBodyLengthLimit = FileModule.MaxUploadBytes;
             // Form sections over 64 KiB are buffered to disk rather than memory.
             options.MemoryBufferThreshold = 64 * 1024;
         });
