@@ -155,7 +155,8 @@ public sealed class MediaTests(MediaTests.Server fixture) : IClassFixture<MediaT
         Assert.Equal("video/mp2t", response.Content.Headers.ContentType?.MediaType);
         Assert.Equal(0x47, (await response.Content.ReadAsByteArrayAsync())[0]);
 
-        var session = (await GetJsonAsync("/api/video/sessions")).GetProperty("sessions")[0];
+        var session = (await GetJsonAsync("/api/video/sessions")).GetProperty("sessions").EnumerateArray()
+            .Single(s => s.GetProperty("file").GetString() == "clip.mp4");
         Assert.Equal("libx264", session.GetProperty("encoder").GetString());
         var row = (await GetJsonAsync("/api/monitor/streams")).GetProperty("streams").EnumerateArray()
             .Single(s => s.GetProperty("file").GetString() == "clip.mp4");
